@@ -1,0 +1,3 @@
+namespace EditorAudio.IO.Export;
+
+public sealed record Chapter(TimeSpan Start, TimeSpan End, string Title);
