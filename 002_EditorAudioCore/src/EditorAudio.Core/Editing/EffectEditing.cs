@@ -125,7 +125,7 @@ public static class EffectEditing
 
         Track replaced = target with
         {
-            Clips = target.Clips.Select(c => c.Id == clip.Id ? clip with { Effects = clipEffects } : c).ToArray(),
+            Clips = target.Clips.Select(c => c.Id == clip.Id ? clip with { Effects = clipEffects } : c).ToImmutableArray(),
         };
         return new EditResult(project.ReplaceTrack(replaced), selection);
     }

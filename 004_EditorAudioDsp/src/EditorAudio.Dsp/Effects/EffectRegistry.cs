@@ -26,8 +26,8 @@ public sealed class EffectRegistry
         registry.Register(new EchoEffect());
         registry.Register(new ReverbEffect());
         registry.Register(new NoiseReductionEffect());
-        registry.Register(new VocalEffect(attenuate: false));
-        registry.Register(new VocalEffect(attenuate: true));
+        registry.Register(new VocalEffect(isolate: true));
+        registry.Register(new VocalEffect(isolate: false));
         registry.Register(new InvertEffect());
         registry.Register(new ReverseEffect());
         return registry;
