@@ -1,0 +1,10 @@
+namespace EditorAudio.IO.Export;
+
+public enum ExportFormat {
+    Wav16,
+    Wav24,
+    WavFloat32,
+    Mp3,
+    Aac,
+    Flac,
+}
