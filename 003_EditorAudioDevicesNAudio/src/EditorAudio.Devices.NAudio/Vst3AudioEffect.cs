@@ -10,7 +10,7 @@ namespace EditorAudio.Devices.NAudio;
 /// Uma instância viva do plug-in como efeito no caminho de áudio. Os canais da cadeia são
 /// remapeados para os do plug-in na entrada e de volta na saída.
 /// </summary>
-public sealed class Vst3AudioEffect : IAudioEffect, IStatefulEffect, IHasLatency
+public sealed class Vst3AudioEffect : IAudioEffect, IStatefulEffect, IHasLatency, IDisposable
 {
     private readonly Vst3Plugin _plugin;
     private readonly int _channels;
