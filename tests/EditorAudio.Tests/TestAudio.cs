@@ -1,4 +1,6 @@
 using EditorAudio.Core.Audio;
+using EditorAudio.Core.Model;
+using EditorAudio.IO.Storage;
 
 namespace EditorAudio.Tests;
 
@@ -32,6 +34,16 @@ internal static class TestAudio
         float peak = 0;
         foreach (float s in samples) peak = Math.Max(peak, Math.Abs(s));
         return peak;
+    }
+
+    /// <summary>Writes <paramref name="samples"/> into the store as a new 48 kHz source.</summary>
+    public static AudioSourceInfo AddSource(FileSampleStore store, float[] samples, int channels)
+    {
+        var id = Guid.NewGuid();
+        using var writer = store.CreateWriter(id, channels);
+        writer.Append(samples);
+        writer.Complete();
+        return new AudioSourceInfo(id, "fonte", 48_000, channels, writer.Frames);
     }
 
     public static float[] ReadAll(IAudioReader reader)

@@ -23,13 +23,7 @@ public class MixingTests : IDisposable
 
     internal static Project Add(FileSampleStore store, Project project, float[] samples, int channels, Func<Track, Track>? change = null)
     {
-        var id = Guid.NewGuid();
-        using (var writer = store.CreateWriter(id, channels))
-        {
-            writer.Append(samples);
-            writer.Complete();
-        }
-        var source = new AudioSourceInfo(id, "fonte", Rate, channels, samples.Length / channels);
+        var source = TestAudio.AddSource(store, samples, channels);
         var track = Track.FromSource(source);
         return project.AddSource(source).AddTrack(change?.Invoke(track) ?? track);
     }

@@ -56,14 +56,7 @@ public class ImportExportTests : IDisposable
     private (Project Project, float[] Samples) ToneProject(int frames)
     {
         float[] samples = Sine(1000, 48_000, frames, 0.5, channels: 2);
-        var id = Guid.NewGuid();
-        using (var writer = _store.CreateWriter(id, 2))
-        {
-            writer.Append(samples);
-            writer.Complete();
-        }
-        var source = new AudioSourceInfo(id, "tom", 48_000, 2, frames);
-        return (Project.CreateEmpty(48_000).AddSource(source).AddTrack(Track.FromSource(source)), samples);
+        return (Engine.MixingTests.Add(_store, Project.CreateEmpty(48_000), samples, 2), samples);
     }
 
     [Theory]

@@ -25,15 +25,6 @@ public class ProjectFileTests : IDisposable
         return store;
     }
 
-    private static AudioSourceInfo AddSource(FileSampleStore store, float[] samples, int channels)
-    {
-        var id = Guid.NewGuid();
-        using var writer = store.CreateWriter(id, channels);
-        writer.Append(samples);
-        writer.Complete();
-        return new AudioSourceInfo(id, "fonte", 48_000, channels, writer.Frames);
-    }
-
     private static float[] ReadSource(FileSampleStore store, AudioSourceInfo source)
     {
         var samples = new float[source.Length * source.Channels];

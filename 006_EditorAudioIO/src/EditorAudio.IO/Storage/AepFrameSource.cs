@@ -78,6 +78,10 @@ public sealed class AepFrameSource : IDisposable
             float[] samples = Load(block);
             int offset = (int)(frame - _blockStarts[block]);
             int count = Math.Min(wanted - done, samples.Length / _channels - offset);
+            if (count <= 0)
+            {
+                break;
+            }
             samples.AsSpan(offset * _channels, count * _channels).CopyTo(destination[(done * _channels)..]);
             done += count;
         }

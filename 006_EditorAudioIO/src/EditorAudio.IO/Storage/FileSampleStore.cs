@@ -56,27 +56,27 @@ public sealed class FileSampleStore : ISampleStore, IDisposable
     /// <summary>Copies a source read in place into the store's own file, so the project file's rows can go.</summary>
     public void Materialize(Guid id)
     {
-        lock (_gate)
+        Entry? entry;
+        lock (_gate) entry = _sources.GetValueOrDefault(id);
+        if (entry?.External is null)
         {
-            if (_sources.GetValueOrDefault(id) is not { External: not null } entry)
-            {
-                return;
-            }
-
-            using var writer = CreateWriter(id, entry.Channels);
-            var buffer = new float[65_536 * entry.Channels];
-            for (long start = 0; start < entry.Frames;)
-            {
-                int read = ReadFrames(id, start, buffer);
-                if (read == 0)
-                {
-                    throw new InvalidDataException("A fonte terminou antes do esperado.");
-                }
-                writer.Append(buffer.AsSpan(0, read * entry.Channels));
-                start += read;
-            }
-            writer.Complete();
+            return;
         }
+
+        // Block by block, each read taking the lock on its own, so playback is never held up for the whole copy.
+        using var writer = CreateWriter(id, entry.Channels);
+        var buffer = new float[65_536 * entry.Channels];
+        for (long start = 0; start < entry.Frames;)
+        {
+            int read = ReadFrames(id, start, buffer);
+            if (read == 0)
+            {
+                throw new InvalidDataException("A fonte terminou antes do esperado.");
+            }
+            writer.Append(buffer.AsSpan(0, read * entry.Channels));
+            start += read;
+        }
+        writer.Complete();
     }
 
     public int ReadFrames(Guid sourceId, long startFrame, Span<float> destination)
