@@ -164,12 +164,7 @@ public static class Mp3Gapless {
             return [];
         }
         using MemoryStream frames = new();
-        void Frame(string id, byte[] body) {
-            frames.Write(Encoding.ASCII.GetBytes(id));
-            frames.Write(SyncSafeBytes(body.Length));
-            frames.Write([0, 0]);
-            frames.Write(body);
-        }
+        void Frame(string id, byte[] body) => frames.Write(Id3Frame(id, body));
         byte[] Text(string text) => [3, .. Encoding.UTF8.GetBytes(text)];
 
         foreach ((string id, string text) in new[] {
@@ -191,17 +186,11 @@ public static class Mp3Gapless {
                 Chapter chapter = metadata.Chapters[i];
                 byte[] element = Encoding.ASCII.GetBytes($"ch{i}\0");
                 toc.AddRange(element);
-                using MemoryStream title = new();
-                title.Write("TIT2"u8);
-                byte[] text = Text(chapter.Title);
-                title.Write(SyncSafeBytes(text.Length));
-                title.Write([0, 0]);
-                title.Write(text);
                 byte[] times = new byte[16];
                 BinaryPrimitives.WriteUInt32BigEndian(times, (uint)chapter.Start.TotalMilliseconds);
                 BinaryPrimitives.WriteUInt32BigEndian(times.AsSpan(4), (uint)chapter.End.TotalMilliseconds);
                 BinaryPrimitives.WriteUInt64BigEndian(times.AsSpan(8), ulong.MaxValue); // no byte offsets
-                Frame("CHAP", [.. element, .. times, .. title.ToArray()]);
+                Frame("CHAP", [.. element, .. times, .. Id3Frame("TIT2", Text(chapter.Title))]);
             }
             Frame("CTOC", [.. toc]);
         }
@@ -209,6 +198,10 @@ public static class Mp3Gapless {
         byte[] body = frames.ToArray();
         return [.. "ID3"u8, 4, 0, 0, .. SyncSafeBytes(body.Length), .. body];
     }
+
+    /// <summary>An ID3v2.4 frame: id, sync-safe size, no flags, body.</summary>
+    private static byte[] Id3Frame(string id, byte[] body) =>
+        [.. Encoding.ASCII.GetBytes(id), .. SyncSafeBytes(body.Length), 0, 0, .. body];
 
     private static byte[] SyncSafeBytes(int size) =>
         [(byte)((size >> 21) & 0x7F), (byte)((size >> 14) & 0x7F), (byte)((size >> 7) & 0x7F), (byte)(size & 0x7F)];

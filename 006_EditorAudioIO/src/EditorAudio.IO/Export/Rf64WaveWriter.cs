@@ -106,10 +106,10 @@ public sealed class Rf64WaveWriter : IDisposable {
     }
 
     private static byte[] Info(AudioMetadata? metadata) {
-        using MemoryStream info = new();
         if (metadata is null) {
             return [];
         }
+        using MemoryStream info = new();
         foreach ((string id, string text) in new[] {
             ("INAM", metadata.Title), ("IART", metadata.Artist), ("IPRD", metadata.Album),
             ("ICRD", metadata.Year), ("ICMT", metadata.Comment),
