@@ -69,6 +69,24 @@ public class EditingTests
     }
 
     [Fact]
+    public void Split_and_delete_keep_the_envelope_gain_of_every_piece()
+    {
+        var project = WithTracks(Source(4000));
+        var track = project.Tracks[0];
+        var clip = track.Clips[0] with { Envelope = [new(0, 0.5f), new(1000, 1.5f), new(3000, 1f)] };
+        project = project.ReplaceTrack(track with { Clips = [clip] });
+
+        foreach (var edit in new[] { EditOperations.Split(project, Select(500, 500, track)), EditOperations.Delete(project, Select(1500, 2500, track)) })
+        {
+            var pieces = edit.Project.Tracks[0].Clips;
+            Assert.Equal(2, pieces.Length);
+            foreach (var piece in pieces)
+                foreach (long offset in new[] { 0, 250, piece.Length / 2, piece.Length - 1 })
+                    Assert.Equal(ClipGain.At(clip, piece.SourceStart + offset), ClipGain.At(piece, offset), 4);
+        }
+    }
+
+    [Fact]
     public void Cut_then_paste_puts_the_audio_and_its_annotations_back_elsewhere()
     {
         var project = WithTracks(Source(1000)) with { Labels = [new Label(Guid.NewGuid(), 10, 20, "a")] };

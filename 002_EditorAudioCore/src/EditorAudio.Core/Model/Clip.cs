@@ -60,9 +60,12 @@ public sealed record Clip
             TimelineStart = cutStart,
             FadeIn = cutStart == TimelineStart ? FadeIn : Fade.None,
             FadeOut = cutEnd == TimelineEnd ? FadeOut : Fade.None,
-            Envelope = [.. Envelope
-                .Where(p => p.Offset >= offsetStart && p.Offset <= offsetEnd)
-                .Select(p => p with { Offset = p.Offset - offsetStart })],
+            Envelope = Envelope.IsDefaultOrEmpty ? Envelope : [
+                new EnvelopePoint(0, ClipGain.Envelope(Envelope, offsetStart)),
+                .. Envelope
+                .Where(p => p.Offset > offsetStart && p.Offset < offsetEnd)
+                .Select(p => p with { Offset = p.Offset - offsetStart }),
+                new EnvelopePoint(offsetEnd - offsetStart, ClipGain.Envelope(Envelope, offsetEnd))],
         };
     }
 
