@@ -20,7 +20,9 @@ if (args.Length != 2)
 
 string input = args[0], output = args[1];
 string name = Path.GetFileNameWithoutExtension(input);
-using var store = new FileSampleStore(Path.Combine(Path.GetTempPath(), "editoraudio-example-" + Guid.NewGuid().ToString("N")));
+string storeFolder = Path.Combine(Path.GetTempPath(), "editoraudio-example-" + Guid.NewGuid().ToString("N"));
+AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(storeFolder, recursive: true); // after the store is disposed
+using var store = new FileSampleStore(storeFolder);
 
 AudioSourceInfo source;
 try

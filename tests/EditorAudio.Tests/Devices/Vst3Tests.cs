@@ -23,13 +23,16 @@ public class Vst3Tests : IDisposable
 
     public void Dispose() => _temp.Dispose();
 
-    private IEffectDefinition Gain => _registry.All.Single(d => d.Type.EndsWith("Gain.vst3"));
+    /// <summary>The definitions of this test's own modules, not those the machine has installed.</summary>
+    private IEnumerable<IEffectDefinition> Own => _registry.All.Where(d => d.Type.StartsWith(Vst3Effects.TypePrefix + _temp.Path));
+
+    private IEffectDefinition Gain => Own.Single(d => d.Type.EndsWith("Gain.vst3"));
 
     [Fact]
     public void RegisterInstalled_adds_each_module_once()
     {
-        Assert.Equal(2, _registered);
-        Assert.Equal(2, _registry.All.Count(d => d.Type.StartsWith(Vst3Effects.TypePrefix)));
+        Assert.Equal(2, Own.Count());
+        Assert.Equal(_registered, _registry.All.Count(d => d.Type.StartsWith(Vst3Effects.TypePrefix)));
         Assert.Equal(0, Vst3Effects.RegisterInstalled(_registry, [_temp.File("plugins")]));
     }
 

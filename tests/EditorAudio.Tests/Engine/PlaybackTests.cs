@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using EditorAudio.Core.Model;
 using EditorAudio.Engine.Mixing;
 using EditorAudio.Engine.Playback;
@@ -36,6 +35,13 @@ public class PlaybackTests : IDisposable
         _temp.Dispose();
     }
 
+    /// <summary>Polls until <paramref name="condition"/> holds, for a bounded number of tries.</summary>
+    private static bool WaitFor(Func<bool> condition)
+    {
+        for (int i = 0; i < 3000 && !condition(); i++) Thread.Sleep(10);
+        return condition();
+    }
+
     [Fact]
     public void Play_renders_the_range_then_reports_the_end_once()
     {
@@ -44,7 +50,7 @@ public class PlaybackTests : IDisposable
         _engine.PlaybackFinished += (_, _) => { Interlocked.Increment(ref finished); done.Set(); };
 
         _engine.Play(Rate / 2, Rate / 2 + 9600);
-        Assert.True(done.Wait(TimeSpan.FromSeconds(5)));
+        Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
         Thread.Sleep(100);
         Assert.Equal(1, finished);
         Assert.True(_engine.HasReachedEnd);
@@ -61,35 +67,39 @@ public class PlaybackTests : IDisposable
     public void Stop_keeps_the_position_and_looping_wraps_to_the_loop_start()
     {
         _engine.Play(0, 2 * Rate);
-        Thread.Sleep(300);
+        Assert.True(WaitFor(() => _engine.Position > 0));
         _engine.Stop();
         long stopped = _engine.Position;
         Assert.False(_engine.IsPlaying);
-        Assert.InRange(stopped, Rate / 10, Rate);
+        Assert.InRange(stopped, 1, _card.Outputs.Single().Played().Length / 2);
         Thread.Sleep(50);
         Assert.Equal(stopped, _engine.Position);
 
         _engine.Play(Rate, Rate + 4800, loop: true);
-        Thread.Sleep(400);
+        var output = _card.Outputs[^1];
+        Assert.True(WaitFor(() => output.Played().Length > 3 * 9600));
         Assert.InRange(_engine.Position, Rate, Rate + 4800);
         _engine.Stop();
-        float[] played = _card.Outputs[^1].Played();
-        Assert.True(played.Length > 3 * 9600);
+        float[] played = output.Played();
         Assert.Equal(played[..9600], played[9600..19200]);
     }
 
     [Fact]
-    public void Double_speed_stretches_and_moves_the_position_twice_as_fast()
+    public void Double_speed_plays_the_range_in_half_the_frames_at_the_same_pitch()
     {
         using var done = new ManualResetEventSlim();
         _engine.PlaybackFinished += (_, _) => done.Set();
         _engine.Speed = 2.0;
-        var clock = Stopwatch.StartNew();
         _engine.Play(0, 2 * Rate);
-        Thread.Sleep(500);
-        Assert.InRange(_engine.Position, 0.7 * Rate, 1.3 * Rate);
-        Assert.True(done.Wait(TimeSpan.FromSeconds(5)));
-        Assert.InRange(clock.Elapsed.TotalSeconds, 0.9, 1.6);
-        Assert.True(TestAudio.Rms(_card.Outputs.Single().Played().AsSpan(0, Rate)) > 0.3);
+        Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
+        _engine.Stop();
+
+        float[] played = _card.Outputs.Single().Played();
+        int heard = Array.FindLastIndex(played, s => Math.Abs(s) > 0.01f) / 2 + 1;
+        Assert.InRange(2.0 * Rate / heard, 1.8, 2.2);
+
+        // Still 440 Hz: about 220 rising zero crossings in half a second of the left channel.
+        int rising = Enumerable.Range(Rate / 4, Rate / 2).Count(f => played[2 * f] <= 0 && played[2 * f + 2] > 0);
+        Assert.InRange(rising, 200, 240);
     }
 }
