@@ -76,6 +76,10 @@ public class SignalTests
         Assert.Equal(1000, live.Frames);
         Assert.True(live.Range(0, 0, 768)!.Value.Max > 0.4f);
         Assert.Null(live.Range(0, 800, 1000));
+        Assert.Equal(live.Range(0, 0, 768), live.Range(0, 0, LivePeaks.CoarseBin * 4));
+        live.Append(new float[LivePeaks.CoarseBin]);
+        live.Append(Enumerable.Repeat(0.95f, LivePeaks.FineBin).ToArray());
+        Assert.Equal(0.95f, live.Range(0, 0, LivePeaks.CoarseBin * 4)!.Value.Max);
     }
 
     [Fact]

@@ -42,9 +42,12 @@ public sealed class LivePeaks
     /// [<paramref name="start"/>, <paramref name="end"/>), ou <see langword="null"/> ainda sem
     /// dados na janela.</summary>
     public (float Min, float Max)? Range(int channel, long start, long end) =>
-        end - start >= CoarseBin * 4 /* janelas longas: nível grosso basta */
-            ? _coarse.Range(channel, start, end)
+        end - start >= CoarseBin * 4 /* janelas longas: nível grosso nos bins completos, fino no resto */
+            ? Merge(_fine.Range(channel, Math.Max(start, _coarse.CommittedFrames), end), _coarse.Range(channel, start, end))
             : _fine.Range(channel, start, end);
+
+    private static (float Min, float Max)? Merge((float Min, float Max)? a, (float Min, float Max)? b) =>
+        a is not { } x ? b : b is not { } y ? a : (Math.Min(x.Min, y.Min), Math.Max(x.Max, y.Max));
 
     private sealed class Level
     {
@@ -56,6 +59,9 @@ public sealed class LivePeaks
         private int _partialFrames;
         private long _bins;
         public long Frames;
+
+        /// <summary>Quadros cobertos pelos bins completos.</summary>
+        public long CommittedFrames => Volatile.Read(in _bins) * _binFrames;
 
         public Level(int channels, int binFrames)
         {
