@@ -72,11 +72,11 @@ public static class Snapping
         {
             return start;
         }
-        if (byStart == start)
+        if (byStart == start && !targets.Contains(start))
         {
             return byEnd;
         }
-        if (byEnd == start)
+        if (byEnd == start && !targets.Contains(start + length))
         {
             return byStart;
         }
