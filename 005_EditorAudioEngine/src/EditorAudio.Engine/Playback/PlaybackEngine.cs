@@ -27,6 +27,7 @@ public sealed class PlaybackEngine : IAudioRenderer, IDisposable
     private int _sampleRate;
     private TimeSpan _latency;
     private bool _finishSignaled;
+    private int _playId;
 
     // ---- Time-stretch (speed other than 1.0) ----
     //
@@ -132,6 +133,7 @@ public sealed class PlaybackEngine : IAudioRenderer, IDisposable
         _endFrame = endFrame;
         IsLooping = loop;
         _finishSignaled = false;
+        _playId++;
 
         Interlocked.Exchange(ref _renderFrame, _startFrame);
         _mixer.Reset();
@@ -246,7 +248,7 @@ public sealed class PlaybackEngine : IAudioRenderer, IDisposable
 
             // Report the end off the render thread, once the device has
             // played out what it was handed.
-            ThreadPool.UnsafeQueueUserWorkItem(static engine => engine.SignalFinishedAfterDrain(), this, preferLocal: false);
+            ThreadPool.UnsafeQueueUserWorkItem(static state => state.Engine.SignalFinishedAfterDrain(state.PlayId), (Engine: this, PlayId: _playId), preferLocal: false);
         }
     }
 
@@ -254,11 +256,15 @@ public sealed class PlaybackEngine : IAudioRenderer, IDisposable
     /// The play range has been rendered: wait out the output latency (the
     /// last rendered audio is still playing out) and report the end.
     /// </summary>
-    private void SignalFinishedAfterDrain()
+    private void SignalFinishedAfterDrain(int playId)
     {
         Thread.Sleep(_latency + TimeSpan.FromMilliseconds(20));
 
-        PlaybackFinished?.Invoke(this, EventArgs.Empty);
+        // A Play since then started another range: this end is stale.
+        if (playId == Volatile.Read(ref _playId))
+        {
+            PlaybackFinished?.Invoke(this, EventArgs.Empty);
+        }
     }
 
     public void Dispose() => Stop();
@@ -289,7 +295,7 @@ public sealed class PlaybackEngine : IAudioRenderer, IDisposable
         if (position >= _endFrame && !_finishSignaled)
         {
             _finishSignaled = true;
-            ThreadPool.UnsafeQueueUserWorkItem(static engine => engine.SignalFinishedAfterDrain(), this, preferLocal: false);
+            ThreadPool.UnsafeQueueUserWorkItem(static state => state.Engine.SignalFinishedAfterDrain(state.PlayId), (Engine: this, PlayId: _playId), preferLocal: false);
         }
     }
 
