@@ -7,9 +7,10 @@ namespace NAudio.Vst3;
 public sealed record Vst3ClassInfo(string Name, bool IsAudioModule, bool IsEffect);
 
 /// <summary>A loaded VST3 module.</summary>
-public sealed class Vst3Module
+public sealed class Vst3Module : IDisposable
 {
     private readonly string _name;
+    private bool _disposed;
 
     private Vst3Module(string name) => _name = name;
 
@@ -28,6 +29,9 @@ public sealed class Vst3Module
     public Vst3Plugin CreatePlugin(Vst3ClassInfo classInfo, int sampleRate, int maxBlock)
     {
         ArgumentNullException.ThrowIfNull(classInfo);
+        ObjectDisposedException.ThrowIf(_disposed, this);
         return new Vst3Plugin(classInfo.Name);
     }
+
+    public void Dispose() => _disposed = true;
 }

@@ -79,24 +79,32 @@ public sealed class Vst3EffectDefinition
     private Loaded Load()
     {
         var module = Vst3Module.Load(Path);
-        // A primeira classe que é um efeito de áudio.
-        var info = module.GetClasses().FirstOrDefault(c => c.IsAudioModule && c.IsEffect)
-            ?? throw new InvalidOperationException(
-                $"\"{Name}\" não tem um efeito de áudio (é um instrumento?).");
+        try
+        {
+            // A primeira classe que é um efeito de áudio.
+            var info = module.GetClasses().FirstOrDefault(c => c.IsAudioModule && c.IsEffect)
+                ?? throw new InvalidOperationException(
+                    $"\"{Name}\" não tem um efeito de áudio (é um instrumento?).");
 
-        // Instância a 48 kHz só para ler a lista; as de verdade usam a taxa da sessão.
-        using var probe = module.CreatePlugin(info, 48000, MaxBlock);
-        var listed = ImmutableCollectionsMarshal.AsImmutableArray(probe.Parameters
-            .Where(p => p.CanAutomate && !p.IsReadOnly && !p.IsHidden && !p.IsProgramChange && !p.IsBypass)
-            .Take(MaxParameters)
-            .Select(p => new EffectParameter(
-                $"p{p.Id.ToString(CultureInfo.InvariantCulture)}",
-                string.IsNullOrWhiteSpace(p.Title) ? $"Parâmetro {p.Id}" : p.Title,
-                0f,
-                1f,
-                (float)p.DefaultNormalizedValue,
-                p.Units ?? string.Empty)).ToArray());
-        return new Loaded(module, info, listed);
+            // Instância a 48 kHz só para ler a lista; as de verdade usam a taxa da sessão.
+            using var probe = module.CreatePlugin(info, 48000, MaxBlock);
+            var listed = ImmutableCollectionsMarshal.AsImmutableArray(probe.Parameters
+                .Where(p => p.CanAutomate && !p.IsReadOnly && !p.IsHidden && !p.IsProgramChange && !p.IsBypass)
+                .Take(MaxParameters)
+                .Select(p => new EffectParameter(
+                    $"p{p.Id.ToString(CultureInfo.InvariantCulture)}",
+                    string.IsNullOrWhiteSpace(p.Title) ? $"Parâmetro {p.Id}" : p.Title,
+                    0f,
+                    1f,
+                    (float)p.DefaultNormalizedValue,
+                    p.Units ?? string.Empty)).ToArray());
+            return new Loaded(module, info, listed);
+        }
+        catch
+        {
+            module.Dispose();
+            throw;
+        }
     }
 
     private sealed record Loaded(Vst3Module Module, Vst3ClassInfo Class, IReadOnlyList<EffectParameter> Parameters);
