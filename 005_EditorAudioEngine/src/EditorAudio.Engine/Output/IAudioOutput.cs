@@ -1,15 +1,22 @@
 namespace EditorAudio.Engine.Output;
 
 /// <summary>
-/// A playable output device's identity, for the device chooser and the
-/// saved preference.
+/// Saída de áudio em formato float32 interleaved.
 /// </summary>
-/// <remarks>
-/// Two different endpoints may share a name, so pickers that need a
-/// unique key key by <b>id</b>, not name.
-/// </remarks>
-public sealed record AudioDeviceInfo(string Id, string Name, bool IsDefault)
+public interface IAudioOutput : IDisposable
 {
-    /// <summary>The chooser/combo text.</summary>
-    public override string ToString() => Name;
+    /// <summary>Latência atual do caminho de saída.</summary>
+    TimeSpan Latency { get; }
+
+    void Start(IAudioRenderer renderer, int sampleRate, int channels);
+    void Stop();
+}
+
+public interface IAudioOutputFactory
+{
+    /// <summary>Dispositivos de saída disponíveis.</summary>
+    IReadOnlyList<AudioDeviceInfo> GetOutputDevices();
+
+    /// <summary>Cria a saída no dispositivo indicado.</summary>
+    IAudioOutput Create(string? deviceId);
 }
