@@ -6,7 +6,7 @@ namespace EditorAudio.Core.Editing;
 /// Encaixe de posições em marcadores do projeto, como as opções <see href="https://manual.audacityteam.org/">Snap To (Off/Nearest/Nearest
 /// Second/Nearest 5 Seconds/Nearest 15 Seconds/Nearest Minute/Nearest Beat/Nearest Bar)</see>
 /// de <c>SelectionBar.cs</c>. O modo do editor é Beat/Bar, que depende do
-/// grid de marcadores ainda fora de escopo: <see cref="ProjectSettings.SnapMode"/> guarda o modo e a
+/// grid de marcadores ainda fora de escopo: <c>ProjectSettings.SnapMode</c> guarda o modo e a
 /// grade, os candidatos de encaixe aqui saem de clips e rótulos.
 /// Também é produtiva: arrastar um clip encaixa em bordas de outros clips ou do
 /// cursor, sem ler nenhum sample.

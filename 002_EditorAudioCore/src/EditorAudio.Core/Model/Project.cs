@@ -27,7 +27,7 @@ public sealed record Project
 
     /// <summary>
     /// Metadados do podcast (título, capa, capítulos). Gravados nos
-    /// marcadores do MP4 ao exportar. (ADR-014)
+    /// marcadores do MP4 ao exportar.
     /// </summary>
     public ProjectMetadata Metadata { get; init; } = new();
 

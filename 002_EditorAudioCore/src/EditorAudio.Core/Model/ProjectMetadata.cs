@@ -5,7 +5,7 @@ namespace EditorAudio.Core.Model;
 /// Imutável. <see cref="CoverBase64"/> armazena a imagem de capa codificada
 /// em Base64 (serializável); se for nulo, nenhuma capa.
 /// <see cref="ChaptersFromLabels"/> indica se os capítulos do arquivo vêm da
-/// trilha de labels (true) ou de uma lista manual. (ADR-014)
+/// trilha de labels (true) ou de uma lista manual.
 /// </summary>
 public sealed record ProjectMetadata
 {

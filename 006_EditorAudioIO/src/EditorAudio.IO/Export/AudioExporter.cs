@@ -10,7 +10,7 @@ public sealed record ExportFormatInfo(ExportFormat Format, string Description, s
 
 /// <summary>
 /// Shared by the metadata dialog (Save As) and the batch export menu: which
-/// formats (roadmap §4: "capa e metadados") carry tags at all.
+/// formats carry tags at all.
 /// </summary>
 public static class AudioExporter {
     public static IReadOnlyList<ExportFormatInfo> Formats { get; } = [

@@ -8,7 +8,7 @@ using NAudio.Wave.SampleProviders;
 namespace EditorAudio.IO.Import;
 
 /// <summary>
-/// Decodes any supported input (WAV, MP3, FLAC, AIFF, ACC/M4A, WMV — MediaFoundation) to the
+/// Decodes any supported input (WAV, MP3, FLAC, AIFF, AAC/M4A, WMV — MediaFoundation) to the
 /// canonical engine layout: interleaved float at a fixed session sample rate,
 /// optionally up or downsampled. The target rate is a parameter so the
 /// session decides it instead of inheriting the first asset's rate.
@@ -18,7 +18,7 @@ public sealed class AudioImporter {
     public static IReadOnlyList<string> SupportedExtensions { get; } =
         [".wav", ".mp3", ".flac", ".aif", ".aiff", ".m4a", ".aac", ".wma", ".mp4", ".m4v", ".mov", ".wmv"];
 
-    /// <summary>SupportedExtensions that are audio-video containers (roadmap §7: video audio).</summary>
+    /// <summary>SupportedExtensions that are audio-video containers.</summary>
     public static IReadOnlyList<string> VideoExtensions { get; } = [".mp4", ".m4v", ".mov", ".wmv"];
 
     private const int BlockFrames = 65536;

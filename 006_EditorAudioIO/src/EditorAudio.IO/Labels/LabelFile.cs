@@ -9,7 +9,7 @@ namespace EditorAudio.IO.Labels;
 /// <c>start &lt;TAB&gt; end &lt;TAB&gt; title</c> lines, times in seconds.
 /// Lines opening with a backslash carry extra data for the label above them;
 /// the reader skips them along with blank lines, and any other line that does
-/// not start with two numbers is rejected (roadmap: "compatível com formatos do Audacity").
+/// not start with two numbers is rejected.
 /// </summary>
 public static class LabelFile {
     public static string Write(IEnumerable<Label> labels, int sampleRate) {

@@ -2,8 +2,7 @@ namespace EditorAudio.IO.Projects;
 
 /// <summary>
 /// Autosave in user-writable storage plus orphan detection, so a crashed
-/// session's work can be offered back at startup (roadmap §9: "recuperar
-/// sessões não salvas (autosave)").
+/// session's work can be offered back at startup.
 /// A session owns an advisory lock file for its lifetime; an orphan is an
 /// autosave whose lock can be acquired, i.e. no live instance owns it.
 /// </summary>
