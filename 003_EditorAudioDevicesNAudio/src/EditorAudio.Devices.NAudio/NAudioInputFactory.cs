@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using EditorAudio.Core.Audio;
 using EditorAudio.Engine.Input;
 using NAudio.CoreAudioApi;
-using NAudio.Wave;
 
 namespace EditorAudio.Devices.NAudio;
 

@@ -1,5 +1,3 @@
-using EditorAudio.Core;
-
 namespace EditorAudio.AI.Separation;
 
 /// <summary>

@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using System.Runtime.InteropServices;
 using EditorAudio.Core.Model;
 
 namespace EditorAudio.Core.Editing;

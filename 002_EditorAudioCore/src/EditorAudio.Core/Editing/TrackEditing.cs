@@ -82,7 +82,7 @@ public static class TrackEditing
         return track with { VolumeAutomation = [.. builder.DistinctBy(p => p.Offset).OrderBy(p => p.Offset)] };
     }
 
-    public static EditResult SetAutomation(Project project, EditSelection selection, Guid trackId, IEnumerable<EditorAudio.Core.Model.EnvelopePoint> points)
+    public static EditResult SetAutomation(Project project, EditSelection selection, Guid trackId, IEnumerable<EnvelopePoint> points)
     {
         ArgumentNullException.ThrowIfNull(project);
         var track = project.FindTrack(trackId);
@@ -157,7 +157,7 @@ public static class TrackEditing
         }
 
         var gain = ClipGain.Envelope(automation, at);
-        var points = new System.Collections.Generic.List<EnvelopePoint>();
+        var points = new List<EnvelopePoint>();
         points.AddRange(automation.Where(p => p.Offset < at));
         points.Add(new EnvelopePoint(at, gain));
         points.Add(new EnvelopePoint(at + length, gain));

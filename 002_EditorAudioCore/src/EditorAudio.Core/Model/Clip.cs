@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using System.Runtime.InteropServices;
 
 namespace EditorAudio.Core.Model;
 
@@ -44,8 +43,8 @@ public sealed record Clip
     /// the intersection leaves in place.</summary>
     public Clip? Slice(long start, long end)
     {
-        long cutStart = System.Math.Max(start, TimelineStart);
-        long cutEnd = System.Math.Min(end, TimelineEnd);
+        long cutStart = Math.Max(start, TimelineStart);
+        long cutEnd = Math.Min(end, TimelineEnd);
         if (cutEnd <= cutStart) return null;
         if (cutStart == TimelineStart && cutEnd == TimelineEnd) return this;
 

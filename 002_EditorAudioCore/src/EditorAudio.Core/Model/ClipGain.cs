@@ -1,7 +1,5 @@
 using System.Collections.Immutable;
 
-using System;
-
 namespace EditorAudio.Core.Model;
 
 /// <summary>Evaluates a <see cref="Clip"/>'s fades and body envelope at clip-relative offsets.</summary>
@@ -19,11 +17,11 @@ public static class ClipGain
 
     public static float FadeShape(FadeCurve curve, double t)
     {
-        t = System.Math.Clamp(t, 0, 1);
+        t = Math.Clamp(t, 0, 1);
         return curve switch
         {
-            FadeCurve.Logarithmic => t <= 0 ? 0f : (float)System.Math.Pow(10, (t - 1) * 3),
-            FadeCurve.SCurve => (float)(0.5 - 0.5 * System.Math.Cos(System.Math.PI * t)),
+            FadeCurve.Logarithmic => t <= 0 ? 0f : (float)Math.Pow(10, (t - 1) * 3),
+            FadeCurve.SCurve => (float)(0.5 - 0.5 * Math.Cos(Math.PI * t)),
             _ => (float)t,
         };
     }

@@ -8,14 +8,14 @@ public static class TimeFormat
         (double)frames / sampleRate;
 
     public static long ToFrames(double seconds, int sampleRate) =>
-        (long)System.Math.Round(seconds * sampleRate);
+        (long)Math.Round(seconds * sampleRate);
 
     /// <summary>Full timestamp for cursor readouts and status bars, with millisecond precision.</summary>
     public static string ToHms(long frames, int sampleRate)
     {
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(sampleRate);
 
-        long centiseconds = System.Math.Max(0L, frames) * 1000L / sampleRate;
+        long centiseconds = Math.Max(0L, frames) * 1000L / sampleRate;
         long hours = centiseconds / 3_600_000L;
         long minutes = (centiseconds / 60_000L) % 60L;
         long seconds = (centiseconds / 1_000L) % 60L;
@@ -31,7 +31,7 @@ public static class TimeFormat
         int decimals = step >= 1 ? 0 : step >= 0.1 ? 1 : step >= 0.01 ? 2 : 3;
         string sign = seconds < 0 ? "-" : string.Empty;
 
-        var total = System.Math.Round(System.Math.Abs(seconds), decimals);
+        var total = Math.Round(Math.Abs(seconds), decimals);
         long m = (long)(total / 60);
         var sec = total - m * 60L;
 

@@ -1,5 +1,3 @@
-using EditorAudio.Core;
-
 namespace EditorAudio.Dsp.Conversion;
 
 /// <summary>WSOLA time-stretch with a deterministic polyphase resampler.</summary>

@@ -1,5 +1,7 @@
-using System.Buffers;
+using System.Runtime.InteropServices;
 using EditorAudio.Core.Audio;
+using EditorAudio.Core.Model;
+using EditorAudio.Dsp.Spectral;
 
 namespace EditorAudio.Dsp.Effects;
 
@@ -10,9 +12,9 @@ public sealed class NoiseReductionEffect : EffectDefinition, INoiseProfileEffect
     private double[]? _profile;
     private double _profileSeconds;
 
-    public EditorAudio.Core.Model.NoiseProfile? Profile
+    public NoiseProfile? Profile
     {
-        get => _profile is null ? null : new EditorAudio.Core.Model.NoiseProfile(System.Runtime.InteropServices.ImmutableCollectionsMarshal.AsImmutableArray(_profile.ToArray()), FftSize, _profileSeconds);
+        get => _profile is null ? null : new NoiseProfile(ImmutableCollectionsMarshal.AsImmutableArray(_profile.ToArray()), FftSize, _profileSeconds);
         set
         {
             _profile = value is not null && value.FftSize == FftSize && value.Power.Length == FftSize / 2 + 1
@@ -41,8 +43,8 @@ public sealed class NoiseReductionEffect : EffectDefinition, INoiseProfileEffect
         int offset = 0, read;
         while ((read = noise.Read(all.AsSpan(offset))) > 0) offset += read;
 
-        var fft = new Dsp.Spectral.Fft(FftSize);
-        double[] window = Dsp.Spectral.Fft.Hann(FftSize);
+        var fft = new Fft(FftSize);
+        double[] window = Fft.Hann(FftSize);
         double[] power = new double[FftSize / 2 + 1];
         double[] re = new double[FftSize], im = new double[FftSize];
         int frames = offset / channels;
@@ -93,8 +95,8 @@ public sealed class NoiseReductionEffect : EffectDefinition, INoiseProfileEffect
         public void Process(Span<float> interleaved)
         {
             int frames = interleaved.Length / _channels;
-            var fft = new Dsp.Spectral.Fft(FftSize);
-            double[] window = Dsp.Spectral.Fft.Hann(FftSize);
+            var fft = new Fft(FftSize);
+            double[] window = Fft.Hann(FftSize);
             int bins = FftSize / 2 + 1;
             double floor = Math.Pow(10, -_reductionDb / 20), factor = Math.Pow(10, _sensitivityDb / 10);
             double[] re = new double[FftSize], im = new double[FftSize];

@@ -1,4 +1,4 @@
-using System.Buffers;
+using EditorAudio.Dsp.Spectral;
 
 namespace EditorAudio.Dsp.Effects;
 
@@ -45,8 +45,8 @@ public sealed class VocalEffect : EffectDefinition
         {
             if (channels != 2) return;
             int frames = interleaved.Length / 2;
-            var fft = new Dsp.Spectral.Fft(FftSize);
-            double[] window = Dsp.Spectral.Fft.Hann(FftSize);
+            var fft = new Fft(FftSize);
+            double[] window = Fft.Hann(FftSize);
             int bins = FftSize / 2 + 1;
             double binHz = sampleRate / (double)FftSize;
             int fromBin = (int)Math.Floor(lowHz / binHz);

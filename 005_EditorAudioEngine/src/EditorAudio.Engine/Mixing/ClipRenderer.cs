@@ -54,7 +54,7 @@ internal sealed class ClipRenderer
         {
             long from = Math.Max(t0, clip.TimelineStart);
             long to = Math.Min(t1, clip.TimelineEnd);
-            if (to <= from || !project.Sources.TryGetValue(clip.SourceId, out AudioSourceInfo source))
+            if (to <= from || !project.Sources.TryGetValue(clip.SourceId, out AudioSourceInfo? source))
             {
                 continue;
             }

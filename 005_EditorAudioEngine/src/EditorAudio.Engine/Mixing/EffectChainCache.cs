@@ -1,3 +1,4 @@
+using System.Collections.Immutable;
 using EditorAudio.Core.Model;
 using EditorAudio.Dsp.Effects;
 
@@ -58,7 +59,7 @@ internal sealed class EffectChainCache
     /// Runs an owner's chain over <paramref name="buffer"/> —
     /// <paramref name="ownerId"/> keys the per-owner cache.
     /// </summary>
-    public void Process(Guid ownerId, System.Collections.Immutable.ImmutableArray<EffectInstance> effects,
+    public void Process(Guid ownerId, ImmutableArray<EffectInstance> effects,
         int sampleRate, int channels, Span<float> buffer) =>
         Sync(ownerId, effects, sampleRate, channels)?.Process(buffer);
 
@@ -67,7 +68,7 @@ internal sealed class EffectChainCache
         Sync(track.Id, track.Effects, sampleRate, channels)?.Latency ?? 0;
 
     /// <summary>The one sync point — see the class summary.</summary>
-    private Chain? Sync(Guid ownerId, System.Collections.Immutable.ImmutableArray<EffectInstance> effects,
+    private Chain? Sync(Guid ownerId, ImmutableArray<EffectInstance> effects,
         int sampleRate, int channels)
     {
         if (_registry is null)
@@ -134,7 +135,7 @@ internal sealed class EffectChainCache
     /// <summary>One owner's live chain — a mirror of its record's effect list.</summary>
     private sealed class Chain
     {
-        private System.Collections.Immutable.ImmutableArray<EffectInstance> _source;
+        private ImmutableArray<EffectInstance> _source;
 
         private List<Entry> _entries = [];
 
@@ -152,7 +153,7 @@ internal sealed class EffectChainCache
         /// instance by instance. Removed ids are forgotten for good, so
         /// undoing a removal instantiates the effect fresh.
         /// </summary>
-        public void Sync(System.Collections.Immutable.ImmutableArray<EffectInstance> effects, EffectRegistry registry)
+        public void Sync(ImmutableArray<EffectInstance> effects, EffectRegistry registry)
         {
             if (_source == effects)
             {
@@ -308,7 +309,7 @@ internal sealed class EffectChainCache
 
         public IAudioEffect Effect { get; }
 
-        public System.Collections.Immutable.ImmutableDictionary<string, float> Parameters { get; set; } = null!;
+        public ImmutableDictionary<string, float> Parameters { get; set; } = null!;
 
         public string? State { get; set; }
 

@@ -1,4 +1,3 @@
-using System.Collections.Immutable;
 using EditorAudio.Core.Audio;
 using EditorAudio.Core.Model;
 using EditorAudio.Dsp.Effects;

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using EditorAudio.Core.Audio;
-using EditorAudio.Core.Model;
 using EditorAudio.Dsp.Analysis;
 using EditorAudio.Dsp.Conversion;
 using EditorAudio.Dsp.Effects;

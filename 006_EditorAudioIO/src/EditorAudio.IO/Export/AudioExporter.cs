@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using EditorAudio.Core.Audio;
 using EditorAudio.Dsp.Conversion;
 using NAudio.MediaFoundation;
@@ -97,7 +98,7 @@ public static class AudioExporter {
             float[] block = new float[BlockSamples];
             int read;
             while ((read = samples.Read(block)) > 0) {
-                writer.Write(System.Runtime.InteropServices.MemoryMarshal.AsBytes(block.AsSpan(0, read)));
+                writer.Write(MemoryMarshal.AsBytes(block.AsSpan(0, read)));
             }
             return;
         }

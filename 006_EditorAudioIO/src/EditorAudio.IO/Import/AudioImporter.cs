@@ -1,4 +1,3 @@
-using EditorAudio.Core.Audio;
 using EditorAudio.Core.Model;
 using EditorAudio.IO.Export;
 using EditorAudio.IO.Storage;
