@@ -21,7 +21,7 @@ public static class EffectEditing
         {
             return track.Effects;
         }
-        return ClipEditing.Find(project, ownerId) is { } found ? found.Item2.Effects : null;
+        return ClipEditing.Find(project, ownerId) is { } found ? found.Clip.Effects : null;
     }
 
     public static EditResult Add(

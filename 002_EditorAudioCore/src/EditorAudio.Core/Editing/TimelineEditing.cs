@@ -171,8 +171,8 @@ public static class TimelineEditing
         long keepAfter = keepFrames - keepBefore;
         return [.. silences
             .Where(s => s.End - s.Start > keepFrames)
-            .Select(s => (s.Start + keepBefore, s.End - keepAfter))
-            .OrderBy(r => r.Item1)];
+            .Select(s => (Start: s.Start + keepBefore, End: s.End - keepAfter))
+            .OrderBy(r => r.Start)];
     }
 
     /// <summary>

@@ -15,11 +15,11 @@ public static class TimeFormat
     {
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(sampleRate);
 
-        long centiseconds = Math.Max(0L, frames) * 1000L / sampleRate;
-        long hours = centiseconds / 3_600_000L;
-        long minutes = (centiseconds / 60_000L) % 60L;
-        long seconds = (centiseconds / 1_000L) % 60L;
-        long milliseconds = centiseconds % 1_000L;
+        long totalMilliseconds = Math.Max(0L, frames) * 1000L / sampleRate;
+        long hours = totalMilliseconds / 3_600_000L;
+        long minutes = (totalMilliseconds / 60_000L) % 60L;
+        long seconds = (totalMilliseconds / 1_000L) % 60L;
+        long milliseconds = totalMilliseconds % 1_000L;
 
         return string.Create(CultureInfo.InvariantCulture,
             $"{hours:00} h {minutes:00} m {seconds:00},{milliseconds:000} s");

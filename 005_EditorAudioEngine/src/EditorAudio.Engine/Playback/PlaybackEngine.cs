@@ -304,11 +304,11 @@ public sealed class PlaybackEngine : IAudioRenderer, IDisposable
     /// </summary>
     private sealed class StretchSource : IStretchSource
     {
-        private readonly PlaybackEngine _e;
+        private readonly PlaybackEngine _engine;
 
         public StretchSource(PlaybackEngine engine, int sampleRate)
         {
-            _e = engine;
+            _engine = engine;
             SampleRate = sampleRate;
 
             // A valid project until the engine assigns the real one.
@@ -328,19 +328,19 @@ public sealed class PlaybackEngine : IAudioRenderer, IDisposable
             int done = 0;
             while (done < frames)
             {
-                if (Position >= _e._endFrame)
+                if (Position >= _engine._endFrame)
                 {
-                    if (!_e.IsLooping)
+                    if (!_engine.IsLooping)
                     {
                         interleaved[(done * 2)..].Clear();
                         return;
                     }
 
-                    Position = _e._loopStart;
+                    Position = _engine._loopStart;
                 }
 
-                int count = (int)Math.Min(_e._endFrame - Position, frames - done);
-                _e._mixer.Mix(Project, Position, interleaved.Slice(done * 2, count * 2));
+                int count = (int)Math.Min(_engine._endFrame - Position, frames - done);
+                _engine._mixer.Mix(Project, Position, interleaved.Slice(done * 2, count * 2));
                 done += count;
                 Position += count;
             }

@@ -104,9 +104,9 @@ public static class AudioExporter {
         }
         PcmWaveProvider pcm = new(samples, bits);
         byte[] bytes = new byte[BlockSamples * (bits / 8)];
-        int read2;
-        while ((read2 = pcm.Read(bytes)) > 0) {
-            writer.Write(bytes.AsSpan(0, read2));
+        int bytesRead;
+        while ((bytesRead = pcm.Read(bytes)) > 0) {
+            writer.Write(bytes.AsSpan(0, bytesRead));
         }
     }
 
