@@ -19,7 +19,7 @@ public sealed class SampleConverter
     {
         for (int i = 0; i < source.Length; i++)
         {
-            int value = Quantize(source[i], 32767);
+            int value = Quantize(source[i], short.MaxValue);
             BinaryPrimitives.WriteInt16LittleEndian(destination[(i * 2)..], (short)value);
         }
     }

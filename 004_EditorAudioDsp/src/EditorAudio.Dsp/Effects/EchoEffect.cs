@@ -16,14 +16,14 @@ public sealed class EchoEffect : EffectDefinition
 
     public override IReadOnlyList<EffectParameter> Parameters { get; } =
     [
-        new("delay_ms", "Intervalo", 10, 2000, 350, "ms"),
+        new("delay_ms", "Intervalo", 10, MaxDelayMs, 350, "ms"),
         new("feedback", "Realimentação", 0, 0.95f, 0.4f),
         new("mix", "Nível do eco", 0, 1, 0.35f),
     ];
 
     private sealed class Processor(EchoEffect definition, int sampleRate, int channels) : IAudioEffect
     {
-        private readonly float[] _line = new float[(int)(2 * sampleRate + 1) * channels];
+        private readonly float[] _line = new float[(int)(MaxDelayMs * 0.001 * sampleRate + 1) * channels];
         private int _position;
         private int _delayFrames;
         private float _feedback, _mix;

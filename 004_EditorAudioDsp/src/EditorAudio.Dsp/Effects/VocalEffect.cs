@@ -76,9 +76,8 @@ public sealed class VocalEffect : EffectDefinition
                         if (!isolate)
                         {
                             // Fora da faixa escolhida: o sinal volta inalterado.
-                            double l = leftRe[k], li = leftIm[k], r = rightRe[k], ri = rightIm[k];
-                            SetBin(leftRe, leftIm, k, l, li);
-                            SetBin(rightRe, rightIm, k, r, ri);
+                            SetBin(leftRe, leftIm, k, leftRe[k], leftIm[k]);
+                            SetBin(rightRe, rightIm, k, rightRe[k], rightIm[k]);
                         }
                         else
                         {

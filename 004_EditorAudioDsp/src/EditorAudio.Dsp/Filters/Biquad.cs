@@ -26,8 +26,7 @@ public readonly record struct BiquadCoefficients(double B0, double B1, double B2
 
     public static BiquadCoefficients LowShelf(double sampleRate, double frequency, double gainDb)
     {
-        var (cos, _) = Prepare(sampleRate, frequency, Math.Sqrt(0.5)); // shelving: S = 1
-        var (_, beta) = Prepare(sampleRate, frequency, Math.Sqrt(0.5));
+        var (cos, beta) = Prepare(sampleRate, frequency, Math.Sqrt(0.5)); // shelving: S = 1
         double a = Math.Pow(10, gainDb / 40), b = 2 * Math.Sqrt(a) * beta;
         return Normalize(
             a * (a + 1 - (a - 1) * cos + b),
@@ -40,8 +39,7 @@ public readonly record struct BiquadCoefficients(double B0, double B1, double B2
 
     public static BiquadCoefficients HighShelf(double sampleRate, double frequency, double gainDb)
     {
-        var (cos, _) = Prepare(sampleRate, frequency, Math.Sqrt(0.5));
-        var (_, beta) = Prepare(sampleRate, frequency, Math.Sqrt(0.5));
+        var (cos, beta) = Prepare(sampleRate, frequency, Math.Sqrt(0.5));
         double a = Math.Pow(10, gainDb / 40), b = 2 * Math.Sqrt(a) * beta;
         return Normalize(
             a * (a + 1 + (a - 1) * cos + b),

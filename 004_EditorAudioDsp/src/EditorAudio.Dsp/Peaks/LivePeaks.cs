@@ -96,8 +96,7 @@ public sealed class LivePeaks
         private void Commit()
         {
             var b = _bins;
-            var chunks = _chunks;
-            var chunk = chunks[b / ChunkBins] ??= new float[ChunkBins * _channels * 2];
+            var chunk = _chunks[b / ChunkBins] ??= new float[ChunkBins * _channels * 2];
             var slot = (int)(b % ChunkBins) * _channels * 2;
             for (var c = 0; c < _channels; c++)
             {

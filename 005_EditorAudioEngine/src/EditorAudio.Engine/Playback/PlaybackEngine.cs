@@ -140,7 +140,7 @@ public sealed class PlaybackEngine : IAudioRenderer, IDisposable
 
         // Speed — the stretcher is set up before the output starts
         // pulling audio from the render thread.
-        _playingSpeed = Math.Clamp(Speed, 0.5, 2.0);
+        _playingSpeed = Math.Clamp(Speed, StreamingTimeStretch.MinSpeed, StreamingTimeStretch.MaxSpeed);
         if (Math.Abs(_playingSpeed - 1.0) < 0.001)
         {
             _playingSpeed = 1.0;

@@ -90,7 +90,7 @@ public static class AudioExporter {
         WaveFormat format = bits == 32
             ? WaveFormat.CreateIeeeFloatWaveFormat(samples.WaveFormat.SampleRate, samples.WaveFormat.Channels)
             : new WaveFormat(samples.WaveFormat.SampleRate, bits, samples.WaveFormat.Channels);
-        using Rf64WaveWriter writer = new(path, format.SampleRate, format.Channels, bits, bits == 32, 4294967295L) {
+        using Rf64WaveWriter writer = new(path, format.SampleRate, format.Channels, bits, bits == 32, uint.MaxValue) {
             Metadata = metadata,
         };
         if (bits == 32) {
