@@ -99,12 +99,12 @@ internal sealed class WasapiAudioInput(MMDevice device, bool loopback, int sampl
             return;
         }
 
-        var frames = MemoryMarshal.Cast<byte, float>(buffer);
+        var samples = MemoryMarshal.Cast<byte, float>(buffer);
 
         if (flags.HasFlag(AudioClientBufferFlags.Silent))
         {
-            Span<float> scratch = stackalloc float[Math.Min(frames.Length, 4096)];
-            for (var remaining = frames.Length; remaining > 0;)
+            Span<float> scratch = stackalloc float[Math.Min(samples.Length, 4096)];
+            for (var remaining = samples.Length; remaining > 0;)
             {
                 var n = Math.Min(scratch.Length, remaining);
                 sink.OnCaptured(scratch[..n]); // já vem zerado
@@ -113,7 +113,7 @@ internal sealed class WasapiAudioInput(MMDevice device, bool loopback, int sampl
             return;
         }
 
-        sink.OnCaptured(frames);
+        sink.OnCaptured(samples);
     }
 
     private void OnRecordingStopped(object? sender, StoppedEventArgs e)

@@ -17,7 +17,7 @@ public interface IAudioReader
 
     /// <summary>
     /// Reads interleaved frames starting at the current position and advances by the
-    /// number of frames actually read. Returns the number of whole frames written.
+    /// number of frames actually read. Returns the number of samples written (whole frames times channels).
     /// </summary>
     int Read(Span<float> interleaved);
 }
