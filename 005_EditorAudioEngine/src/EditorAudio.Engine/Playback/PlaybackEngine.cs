@@ -243,12 +243,18 @@ public sealed class PlaybackEngine : IAudioRenderer, IDisposable
 
         if (remaining < frames && !_finishSignaled)
         {
-            _finishSignaled = true;
-
-            // Report the end off the render thread, once the device has
-            // played out what it was handed.
-            ThreadPool.UnsafeQueueUserWorkItem(static state => state.Engine.SignalFinishedAfterDrain(state.PlayId), (Engine: this, PlayId: _playId), preferLocal: false);
+            QueueFinished();
         }
+    }
+
+    /// <summary>
+    /// Reports the end of this playback off the render thread, once the
+    /// device has played out what it was handed.
+    /// </summary>
+    private void QueueFinished()
+    {
+        _finishSignaled = true;
+        ThreadPool.UnsafeQueueUserWorkItem(static state => state.Engine.SignalFinishedAfterDrain(state.PlayId), (Engine: this, PlayId: _playId), preferLocal: false);
     }
 
     /// <summary>
@@ -293,8 +299,7 @@ public sealed class PlaybackEngine : IAudioRenderer, IDisposable
         Interlocked.Exchange(ref _renderFrame, Math.Min(position, _endFrame));
         if (position >= _endFrame && !_finishSignaled)
         {
-            _finishSignaled = true;
-            ThreadPool.UnsafeQueueUserWorkItem(static state => state.Engine.SignalFinishedAfterDrain(state.PlayId), (Engine: this, PlayId: _playId), preferLocal: false);
+            QueueFinished();
         }
     }
 
